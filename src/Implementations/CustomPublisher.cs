@@ -35,10 +35,11 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
 
             IEnumerable<AttributeCategory> attributes;
             QueryResultSettings categoryAttributesCriteria;
+            PagedResult<Category> currentPageCategories;
 
             do
             {
-                var currentPageCategories = GetCategoriesInternal(storeId, channelConfiguration.RecordId, getCategoriesCriteria);
+                currentPageCategories = GetCategoriesInternal(storeId, channelConfiguration.RecordId, getCategoriesCriteria);
 
                 foreach (var category in currentPageCategories)
                 {

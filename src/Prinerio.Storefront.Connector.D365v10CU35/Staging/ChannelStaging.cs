@@ -87,7 +87,7 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
             IEnumerable<CategoryWrapper> categories;
             try
             {
-                categories = profilingItemCategoryMedia.Monitor(() => _customPublisher.GetCategories(context.StoreId));
+                categories = profilingItemCategoryMedia.Monitor(() => _customPublisher.GetCategories(context.StoreId).ToArray());
             }
             catch (Exception ex)
             {
@@ -123,6 +123,13 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
                 );
                 _stagingRepository.Save(stagingDocument);
             });
+        }
+
+        private void StageCategories(ImportContext context, IEnumerable<CategoryWrapper> categories)
+        {
+            var categoryWrappers = categories.ToArray();
+            _profilingItemCategories.Monitor(() => _stagingRepository.Save(GetCategoriesStagingDocuments(categoryWrappers, context)));
+            _profilingItemMedia.Monitor(() => _stagingRepository.Save(GetCategoryMediaStagingDocument(categoryWrappers, context)));
         }
 
         private IEnumerable<StagingDocument> GetCategoryMediaStagingDocument(IEnumerable<CategoryWrapper> categoryWrappers , ImportContext context)

@@ -126,6 +126,18 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
             }
         }
 
+        private void StageProductChunk(IReadOnlyCollection<ProductWrapper> chunk, ImportContext context)
+        {
+            this._profilingItemProducts.Monitor(() => this._stagingRepository.Save(this.GetProductsWithVariantsStagingDocuments(chunk, context)));
+            this._profilingItemMedia.Monitor(() => this._stagingRepository.Save(
+                this.GetProductImageStagingDocuments(chunk, context).Concat(this.GetVariationImageStagingDocuments(chunk, context))));
+        }
+
+        private void StageDeletionChunk(IReadOnlyCollection<ListingIdentity> chunk, ImportContext context)
+        {
+            this._profilingItemDeletions.Monitor(() => this._stagingRepository.Save(this.GetDeletionStagingDocuments(context, chunk)));
+        }
+
         private IEnumerable<StagingDocument> GetDeletionStagingDocuments(ImportContext context, IEnumerable<ListingIdentity> listingIdentities)
         {
             foreach (var listingIdentity in listingIdentities)

@@ -40,5 +40,24 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Tests
             Assert.Equal(new[] { "en-us", "de-de" }, customPublisher.GetLanguages("128"));
             Assert.Equal(new[] { "fr-fr" }, customPublisher.GetLanguages("129"));
         }
+
+        [Fact]
+        public void ListingStatusesReachTheRetailServer()
+        {
+            var (host, server) = TestHost.Create();
+            host.Execute<CatalogStagingStep>();
+            var product = host.StagingRepository.Documents.Single(x => x.Id == "p_101");
+            var listing = JsonConvert.DeserializeAnonymousType(product.Content, new { SerializedListings = new Dictionary<string, string>() }).SerializedListings["de-de"];
+            var productListingRepository = host.Container.GetInstance<IProductListingRepository>();
+
+            productListingRepository.MarkListingsAsInProgress(listing);
+            productListingRepository.MarkListingsAsFailed("Image missing", listing);
+            productListingRepository.MarkListingsAsSuccess(listing);
+
+            var statuses = server.ListingStatuses.Where(x => x.ProductId == 101).ToArray();
+            Assert.Equal(new[] { 2, 4, 3 }, statuses.Select(x => x.PublishStatusValue));
+            Assert.Equal(new[] { null, "Image missing", null }, statuses.Select(x => x.StatusMessage));
+            Assert.All(statuses, x => Assert.Equal(("de-de", 7L, (int)PublishingAction.Upsert), (x.LanguageId, x.CatalogId, x.AppliedActionValue)));
+        }
     }
 }

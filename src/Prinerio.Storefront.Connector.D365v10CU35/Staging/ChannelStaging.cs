@@ -84,7 +84,7 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
             _profilingItemMedia = profilingItemCategoryMedia.CreateSubItem("Media");
             _profilingItemCategories = profilingItemCategoryMedia.CreateSubItem("Category");
 
-            IEnumerable<CategoryWrapper> categories;
+            CategoryWrapper[] categories;
             try
             {
                 categories = profilingItemCategoryMedia.Monitor(() => _customPublisher.GetCategories(context.StoreId).ToArray());
@@ -125,11 +125,10 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
             });
         }
 
-        private void StageCategories(ImportContext context, IEnumerable<CategoryWrapper> categories)
+        private void StageCategories(ImportContext context, CategoryWrapper[] categories)
         {
-            var categoryWrappers = categories.ToArray();
-            _profilingItemCategories.Monitor(() => _stagingRepository.Save(GetCategoriesStagingDocuments(categoryWrappers, context)));
-            _profilingItemMedia.Monitor(() => _stagingRepository.Save(GetCategoryMediaStagingDocument(categoryWrappers, context)));
+            _profilingItemCategories.Monitor(() => _stagingRepository.Save(GetCategoriesStagingDocuments(categories, context)));
+            _profilingItemMedia.Monitor(() => _stagingRepository.Save(GetCategoryMediaStagingDocument(categories, context)));
         }
 
         private IEnumerable<StagingDocument> GetCategoryMediaStagingDocument(IEnumerable<CategoryWrapper> categoryWrappers , ImportContext context)

@@ -6,6 +6,7 @@ using Prinerio.Storefront.Connector.D365v10CU35.Staging;
 using Prinerio.Storefront.Connector.Settings;
 using Prinerio.Storefront.Connector.Common;
 using ListingPublishStatus = Microsoft.Dynamics.Commerce.RetailProxy.ListingPublishStatus;
+using OnlineChannelPublishStatusType = Microsoft.Dynamics.Commerce.RetailProxy.OnlineChannelPublishStatusType;
 
 namespace Prinerio.Storefront.Connector.D365v10CU35
 {
@@ -53,14 +54,14 @@ namespace Prinerio.Storefront.Connector.D365v10CU35
                 switch (status)
                 {
                     case ProductListingStatus.Successful:
-                        listing.PublishStatusValue = 3;
+                        listing.PublishStatusValue = (int)OnlineChannelPublishStatusType.Published;
                         break;
                     case ProductListingStatus.Failed:
                         listing.StatusMessage = errorMessage;
-                        listing.PublishStatusValue = 4;
+                        listing.PublishStatusValue = (int)OnlineChannelPublishStatusType.Failed;
                         break;
                     case ProductListingStatus.InProgress:
-                        listing.PublishStatusValue = 2;
+                        listing.PublishStatusValue = (int)OnlineChannelPublishStatusType.InProgress;
                         break;
                 }
                 updatedListings.Add(listing);

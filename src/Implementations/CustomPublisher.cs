@@ -298,10 +298,10 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
                     changedProductsSearchCriteria.Session.NumberOfProductsRead = 0;
                     changedProductsSearchCriteria.Session.NumberOfProductsReadInCurrentPage = 0;
 
-                    long listingId = 0;
+                    long skip = 0;
                     do
                     {
-                        productsQuerySettings.Paging.Skip = listingId;
+                        productsQuerySettings.Paging.Skip = skip;
                         var pageResult = GetReadChangedProducts(storeId, changedProductsSearchCriteria, productsQuerySettings);
                         foreach (var product in pageResult.Results)
                         {
@@ -313,8 +313,8 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
                             };
                         }
 
-                        listingId = productsQuerySettings.Paging.Skip.Value + productsQuerySettings.Paging.Top.Value;
-                    } while (listingId < changedProductsSearchCriteria.Session.TotalNumberOfProducts);
+                        skip = productsQuerySettings.Paging.Skip.Value + productsQuerySettings.Paging.Top.Value;
+                    } while (skip < changedProductsSearchCriteria.Session.TotalNumberOfProducts);
                 }
             }
         }

@@ -144,7 +144,7 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
             {
                 var productDeletionDto = CreateProductDeletionDto(listingIdentity);
 
-                var verificationDocument = new StagingDocument(
+                var stagingDocument = new StagingDocument(
                     "pd_" + productDeletionDto.RecordId,
                     this._serializer.Serialize(productDeletionDto),
                     StagingType.ProductDeletion,
@@ -152,7 +152,7 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
                     context.Group,
                     context.CurrentSet);
 
-                yield return verificationDocument;
+                yield return stagingDocument;
             }
         }
 

@@ -21,7 +21,7 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
         private readonly IDatabaseStagingSettings _databaseStagingSettings;
         private readonly ICustomPublisher _customPublisher;
         private readonly IReadOnlyCollection<IStagingStoreExtender> _stagingStoreExtenders;
-        private readonly IReadOnlyCollection<IStagingCategoryTreeExtender> _stagingCategoryNodeExtenders;
+        private readonly IReadOnlyCollection<IStagingCategoryTreeExtender> _stagingCategoryTreeExtenders;
         private readonly IReadOnlyCollection<IStagingChannelMediaExtender> _stagingChannelMediaExtenders;
 
         private readonly string _defaultLanguage;
@@ -42,7 +42,7 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
             _databaseStagingSettings = databaseStagingSettings ?? throw new ArgumentNullException("databaseStagingSettings");
             _customPublisher = customPublisher ?? throw new ArgumentNullException(nameof(customPublisher));
             _stagingStoreExtenders = stagingStoreExtenders?.ToArray() ?? throw new ArgumentNullException("stagingStoreExtenders");
-            _stagingCategoryNodeExtenders = stagingCategoryTreeExtenders?.ToArray() ?? throw new ArgumentNullException("stagingCategoryTreeExtenders");
+            _stagingCategoryTreeExtenders = stagingCategoryTreeExtenders?.ToArray() ?? throw new ArgumentNullException("stagingCategoryTreeExtenders");
             _stagingChannelMediaExtenders = stagingChannelMediaExtenders?.ToArray() ?? throw new ArgumentNullException("stagingChannelMediaExtenders");
 
             _defaultLanguage = languageInformation.DefaultLanguage;
@@ -50,9 +50,9 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
 
         public IStoreDto StoreExtender(IStoreDto storeDto)
         {
-            foreach (var ex in this._stagingStoreExtenders)
+            foreach (var extender in this._stagingStoreExtenders)
             {
-                storeDto = ex.Extend(storeDto);
+                storeDto = extender.Extend(storeDto);
             }
 
             return storeDto;
@@ -60,9 +60,9 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
 
         public ICategoryTreeDto CategoryExtender(ICategoryTreeDto categoryTreeDto, IReadOnlyCollection<Category> categories, IDictionary<long, IEnumerable<AttributeCategory>> attributesByCategory)
         {
-            foreach (var ex in this._stagingCategoryNodeExtenders)
+            foreach (var extender in this._stagingCategoryTreeExtenders)
             {
-                categoryTreeDto = ex.Extend(categoryTreeDto, categories, attributesByCategory);
+                categoryTreeDto = extender.Extend(categoryTreeDto, categories, attributesByCategory);
             }
 
             return categoryTreeDto;
@@ -70,9 +70,9 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
 
         public IEntryMediaDto MediaExtender(IEntryMediaDto mediaDto, IReadOnlyCollection<MediaLocation> mediaLocations)
         {
-            foreach (var ex in this._stagingChannelMediaExtenders)
+            foreach (var extender in this._stagingChannelMediaExtenders)
             {
-                mediaDto = ex.Extend(mediaDto, mediaLocations);
+                mediaDto = extender.Extend(mediaDto, mediaLocations);
             }
 
             return mediaDto;
@@ -106,8 +106,8 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
 
         private void StageStore(ImportContext context, IRuntimeProfilingItem profilingItem)
         {
-            var profilingItemStoreRoom = profilingItem.CreateSubItem("Staging store");
-            profilingItemStoreRoom.Monitor(() =>
+            var profilingItemStore = profilingItem.CreateSubItem("Staging store");
+            profilingItemStore.Monitor(() =>
             {
                 var storeDto = CreateStoreDto(context.StoreId);
 
@@ -127,17 +127,17 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
 
         private void StageCategories(ImportContext context, CategoryWrapper[] categories)
         {
-            _profilingItemCategories.Monitor(() => _stagingRepository.Save(GetCategoriesStagingDocuments(categories, context)));
-            _profilingItemMedia.Monitor(() => _stagingRepository.Save(GetCategoryMediaStagingDocument(categories, context)));
+            _profilingItemCategories.Monitor(() => _stagingRepository.Save(GetCategoriesStagingDocument(categories, context)));
+            _profilingItemMedia.Monitor(() => _stagingRepository.Save(GetCategoryMediaStagingDocuments(categories, context)));
         }
 
-        private IEnumerable<StagingDocument> GetCategoryMediaStagingDocument(IEnumerable<CategoryWrapper> categoryWrappers , ImportContext context)
+        private IEnumerable<StagingDocument> GetCategoryMediaStagingDocuments(IEnumerable<CategoryWrapper> categoryWrappers , ImportContext context)
         {
             var categories = categoryWrappers.Select(x => x.Category);
-            return categories.Select(x => GetStageMedia(context, x.RecordId, x.Images, StagingType.CategoryMedia));
+            return categories.Select(x => CreateMediaStagingDocument(context, x.RecordId, x.Images, StagingType.CategoryMedia));
         }
 
-        private StagingDocument GetCategoriesStagingDocuments(CategoryWrapper[] categoryWrappers, ImportContext context)
+        private StagingDocument GetCategoriesStagingDocument(CategoryWrapper[] categoryWrappers, ImportContext context)
         {
             var categoryNodeDtos = categoryWrappers.Select(CreateCategoryDto);
 
@@ -174,7 +174,7 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
             };
         }
 
-        private StagingDocument GetStageMedia(ImportContext context, long recordId, IEnumerable<MediaLocation> locations, StagingType stagingType)
+        private StagingDocument CreateMediaStagingDocument(ImportContext context, long recordId, IEnumerable<MediaLocation> locations, StagingType stagingType)
         {
             var media = locations.ToArray();
             var mediaDto = new EntryMediaDto

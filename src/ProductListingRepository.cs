@@ -18,9 +18,9 @@ namespace Prinerio.Storefront.Connector.D365v10CU35
         
         public ProductListingRepository(IChannelConfiguration channelConfiguration, ISerializer serializer, ICustomPublisher customPublisher)
         {
-            _channelConfiguration = channelConfiguration ?? throw new ArgumentNullException("channelConfiguration");
-            _serializer = serializer ?? throw new ArgumentNullException("serializer");
-            _customPublisher = customPublisher ?? throw new ArgumentNullException("customPublisher");
+            _channelConfiguration = channelConfiguration ?? throw new ArgumentNullException(nameof(channelConfiguration));
+            _serializer = serializer ?? throw new ArgumentNullException(nameof(serializer));
+            _customPublisher = customPublisher ?? throw new ArgumentNullException(nameof(customPublisher));
         }
 
         public void StorePublishedIds(string catalogId, string language, IEnumerable<string> products)

@@ -32,18 +32,18 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
         public ChannelStaging(IStagingRepository stagingRepository, ISerializer serializer, ILanguageInformation languageInformation, IChannelConfiguration channelConfiguration, IDatabaseStagingSettings databaseStagingSettings, ICustomPublisher customPublisher, IEnumerable<IStagingStoreExtender> stagingStoreExtenders, IEnumerable<IStagingCategoryTreeExtender> stagingCategoryTreeExtenders, IEnumerable<IStagingChannelMediaExtender> stagingChannelMediaExtenders)
         {
             if (channelConfiguration == null)
-                throw new ArgumentNullException("channelConfiguration");
+                throw new ArgumentNullException(nameof(channelConfiguration));
 
             if (languageInformation == null)
-                throw new ArgumentNullException("languageInformation");
+                throw new ArgumentNullException(nameof(languageInformation));
 
-            _stagingRepository = stagingRepository ?? throw new ArgumentNullException("stagingRepository");
-            _serializer = serializer ?? throw new ArgumentNullException("serializer");
-            _databaseStagingSettings = databaseStagingSettings ?? throw new ArgumentNullException("databaseStagingSettings");
+            _stagingRepository = stagingRepository ?? throw new ArgumentNullException(nameof(stagingRepository));
+            _serializer = serializer ?? throw new ArgumentNullException(nameof(serializer));
+            _databaseStagingSettings = databaseStagingSettings ?? throw new ArgumentNullException(nameof(databaseStagingSettings));
             _customPublisher = customPublisher ?? throw new ArgumentNullException(nameof(customPublisher));
-            _stagingStoreExtenders = stagingStoreExtenders?.ToArray() ?? throw new ArgumentNullException("stagingStoreExtenders");
-            _stagingCategoryTreeExtenders = stagingCategoryTreeExtenders?.ToArray() ?? throw new ArgumentNullException("stagingCategoryTreeExtenders");
-            _stagingChannelMediaExtenders = stagingChannelMediaExtenders?.ToArray() ?? throw new ArgumentNullException("stagingChannelMediaExtenders");
+            _stagingStoreExtenders = stagingStoreExtenders?.ToArray() ?? throw new ArgumentNullException(nameof(stagingStoreExtenders));
+            _stagingCategoryTreeExtenders = stagingCategoryTreeExtenders?.ToArray() ?? throw new ArgumentNullException(nameof(stagingCategoryTreeExtenders));
+            _stagingChannelMediaExtenders = stagingChannelMediaExtenders?.ToArray() ?? throw new ArgumentNullException(nameof(stagingChannelMediaExtenders));
 
             _defaultLanguage = languageInformation.DefaultLanguage;
         }

@@ -144,15 +144,13 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
             {
                 var productDeletionDto = CreateProductDeletionDto(listingIdentity);
 
-                var stagingDocument = new StagingDocument(
+                yield return new StagingDocument(
                     "pd_" + productDeletionDto.RecordId,
                     this._serializer.Serialize(productDeletionDto),
                     StagingType.ProductDeletion,
                     context.StoreId,
                     context.Group,
                     context.CurrentSet);
-
-                yield return stagingDocument;
             }
         }
 
@@ -268,11 +266,10 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
         private static ProductKitDto CreateProductKitDto(ProductWrapper productWrapper)
         {
             var product = productWrapper.Product;
-            var productName = product.ProductName;
-            var productKitDto = new ProductKitDto
+            return new ProductKitDto
                                     {
                                         RecordId = product.RecordId.ToString(), 
-                                        ProductKitName = productName, 
+                                        ProductKitName = product.ProductName, 
                                         CategoryId = GetValidCategoryId(product).ToString(), 
                                         Categories = product.CategoryIds.Select(x => x.ToString()).ToList(), 
                                         ProductKitGroups = GetKitLines(product), 
@@ -281,13 +278,11 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
                                         ProductKitToVariationMap = product.ExtractVariantMap(), 
                                         CatalogId = productWrapper.CatalogId.ToString()
                                     };
-            return productKitDto;
         }
 
         private ProductDto CreateProductDto(ProductWrapper productWrapper)
         {
             var product = productWrapper.Product;
-            var productName = product.ProductName;
             var serializedListings = new Dictionary<string, string>();
             foreach (var language in productWrapper.Product.ProductProperties.Select(x => x.TranslationLanguage).Intersect(this._languages, StringComparer.OrdinalIgnoreCase))
             {
@@ -299,7 +294,7 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
             return new ProductDto
                        {
                            RecordId = product.RecordId.ToString(), 
-                           ProductName = productName, 
+                           ProductName = product.ProductName, 
                            CategoryId = GetValidCategoryId(product).ToString(), 
                            Categories = product.CategoryIds.Select(x => x.ToString()).ToList(), 
                            Variations = GetVariants(productWrapper.Product).Select(this.CreateVariationDto).ToArray(), 

@@ -148,7 +148,7 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
                 categoryWrappers.ToDictionary(x => x.Category.RecordId, y => (IEnumerable<AttributeCategory>)y.AttributeCategories)
                 );
 
-            var stagingDocument = new StagingDocument(
+            return new StagingDocument(
                 "categories",
                 _serializer.Serialize(categoryTreeExtended),
                 StagingType.Categories,
@@ -156,7 +156,6 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
                 context.Group,
                 context.CurrentSet
             );
-            return stagingDocument;
         }
 
         private CategoryNodeDto CreateCategoryDto(CategoryWrapper categoryWrapper)
@@ -184,7 +183,7 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
             };
 
             var extendedMediaDto = MediaExtender(mediaDto, media);
-            var stagingDocument = new StagingDocument(
+            return new StagingDocument(
                                     "m_" + recordId,
                                     _serializer.Serialize(extendedMediaDto),
                                     stagingType,
@@ -192,7 +191,6 @@ namespace Prinerio.Storefront.Connector.D365v10CU35.Staging
                                     context.Group,
                                     context.CurrentSet
                                 );
-            return stagingDocument;
         }
 
         private static MediaDto CreateMediaDto(MediaLocation media)
